@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+using Odf2XamlParser;
+using Xunit;
+
+// OdfParser keeps static state (attemptedResourceLoad), so its tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Odf2XamlParser.Tests
+{
+    public class OdfParserTests
+    {
+        // Writes text as Windows-1252 to a file of that name and converts it through GenXml.
+        private static XmlDocument Convert(string fileName, string text)
+        {
+            string path = Path.Combine(Path.GetTempPath(), fileName);
+            File.WriteAllText(path, text, Encoding.GetEncoding(1252));
+            try
+            {
+                return new OdfParser().GenXml(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void GenXmlConvertsViewsFromDisk()
+        {
+            XmlDocument doc = Convert("views.opv",
+                "skipped before the first view\n" +
+                "~~Main\n" +
+                "# Type Name\n" +
+                "Label Lbl1\n" +
+                "  # field descriptor\n" +
+                "  Text \"Café \\\"q\\\" a\\\\b\"\n" +
+                "  Empty \"\"\n" +
+                "  Multi \"one\\ntwo\"\n" +
+                "  Cont \"long text\n" +
+                "  and more\"\n" +
+                "  TargetMoniker Abc Def\n" +
+                "  Size 1 2 #!Hidden\n" +
+                "END\n" +
+                "~~Second\n" +
+                "Button B\n" +
+                "end\n");
+
+            Assert.Equal(
+                "<Root><View name=\"Main\"><Label ID=\"Lbl1\" name=\"lbl1\">" +
+                "<Text v1=\"Café &quot;q&quot; a\\b\" />" +
+                "<Empty v1=\"{empty}\" />" +
+                "<Multi v1=\"one&#xA;two\" />" +
+                "<Cont v1=\"long text  and more\" />" +
+                "<TargetMoniker v1=\"Abc\" s1=\"abc\" v2=\"Def\" s2=\"def\" />" +
+                "<Size v1=\"1\" v2=\"2\" Hidden=\"True\" />" +
+                "</Label></View>" +
+                "<View name=\"Second\"><Button ID=\"B\" name=\"b\" /></View></Root>",
+                doc.OuterXml);
+        }
+
+        [Fact]
+        public void ReplaceNonWordCharactersMakesKeys()
+        {
+            Assert.Equal("_3a_b", OdfParser.ReplaceNonWordCharacters("3a b"));
+            Assert.Equal("-3a-b", OdfParser.ReplaceNonWordCharacters("3a b", "-"));
+            Assert.Equal("{empty}", OdfParser.ReplaceNonWordCharacters("{empty}"));
+            Assert.Equal("", OdfParser.ReplaceNonWordCharacters(""));
+        }
+    }
+}
