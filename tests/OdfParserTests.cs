@@ -30,6 +30,33 @@ namespace Odf2XamlParser.Tests
             }
         }
 
+        // Runs the call while a Windows Forms timer closes the first box it shows; returns that
+        // box's caption and text (Mono's MessageBox form keeps its text in msgbox_text).
+        private static string[] CloseBoxDuring(Action call)
+        {
+            string[] box = null;
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                if (Application.OpenForms.Count == 0) return;
+                Form form = Application.OpenForms[0];
+                FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                box = new[] { form.Text, (string)text?.GetValue(form) };
+                form.Close();
+            };
+            timer.Start();
+            try
+            {
+                call();
+            }
+            finally
+            {
+                timer.Stop();
+                timer.Dispose();
+            }
+            return box;
+        }
+
         [Fact]
         public void GenXmlConvertsViewsFromDisk()
         {
@@ -71,6 +98,28 @@ namespace Odf2XamlParser.Tests
             Assert.Equal("-3a-b", OdfParser.ReplaceNonWordCharacters("3a b", "-"));
             Assert.Equal("{empty}", OdfParser.ReplaceNonWordCharacters("{empty}"));
             Assert.Equal("", OdfParser.ReplaceNonWordCharacters(""));
+        }
+
+        [Fact]
+        public void UnsignedResourceLibraryStopsWithSecurityException()
+        {
+            OdfParser.attemptedResourceLoad = false;
+            string support = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Support");
+            Directory.CreateDirectory(support);
+            File.Copy(typeof(OdfParser).Assembly.Location, Path.Combine(support, "OdfResource.dll"), true);
+            try
+            {
+                SecurityException error = null;
+                string[] box = CloseBoxDuring(() => error = Assert.Throws<SecurityException>(() => new OdfParser().GenXml("views.opv")));
+
+                Assert.NotNull(error);
+                Assert.Equal("Odf2XamlParser.Tests", box[0]);
+                Assert.Null(OdfParser.GetOdfStream("OdfResource.views.opv"));
+            }
+            finally
+            {
+                Directory.Delete(support, true);
+            }
         }
     }
 }
