@@ -38,7 +38,7 @@ namespace Odf2XamlParser
                 string fileExt = Path.GetExtension(filename);
 
                 //  if odf has been renamed to opv and cannot be embedded, warn it is not able to be loaded. CR-812060
-                if (string.Compare(fileExt, "odf", StringComparison.CurrentCultureIgnoreCase) == 0)
+                if (string.Compare(fileExt, ".odf", StringComparison.CurrentCultureIgnoreCase) == 0)
                 {
                     MessageBox.Show(OdfParserStrings.Exception_2, Path.GetFileNameWithoutExtension(filename));
                 }
@@ -94,7 +94,7 @@ namespace Odf2XamlParser
                 if (str.StartsWith("#!"))        // Flags the next item as disabled
                 {
                     str = GetSpecial(str);
-                    if (str.ToLower() == "disable")
+                    if (str.ToLower().StartsWith("disable"))
                     {
                         disabledElement = true;
                     }
@@ -274,7 +274,7 @@ namespace Odf2XamlParser
                     // an unmatched ')' ends the token before it, and the next call returns it
                     // alone.
                     int c = 0;
-                    while (pos < line.Length && line[pos] != ' ' && line[pos] != '\t')
+                    while (pos < line.Length && (c > 0 || (line[pos] != ' ' && line[pos] != '\t')))
                     {
                         if (line[pos] == '(') c++;
                         if (line[pos] == ')') if (c-- == 0) break;

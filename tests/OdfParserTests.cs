@@ -121,5 +121,42 @@ namespace Odf2XamlParser.Tests
                 Directory.Delete(support, true);
             }
         }
+
+        [Fact]
+        public void OdfFileNotEmbeddedShowsWarningAndIsStillRead()
+        {
+            XmlDocument doc = null;
+            string[] box = CloseBoxDuring(() => doc = Convert("x.odf", "~~V\nButton B\nend\n"));
+
+            Assert.Equal("x", box[0]);
+            Assert.StartsWith("ODF read only warning:", box[1]);
+            Assert.Equal("<Root><View name=\"V\"><Button ID=\"B\" name=\"b\" /></View></Root>", doc.OuterXml);
+        }
+
+        [Fact]
+        public void DisableMarkerLeavesTheObjectOut()
+        {
+            XmlDocument doc = Convert("disabled.opv",
+                "~~V\n" +
+                "#! disable Label lbl\n" +
+                "Text a\n" +
+                "end\n" +
+                "#! disable\n" +
+                "Label lbl2\n" +
+                "Text b\n" +
+                "end\n" +
+                "Button kept\n" +
+                "end\n");
+
+            Assert.Equal("<Root><View name=\"V\"><Button ID=\"kept\" name=\"kept\" /></View></Root>", doc.OuterXml);
+        }
+
+        [Fact]
+        public void BracketedWordKeepsItsSpaces()
+        {
+            XmlDocument doc = Convert("brackets.opv", "~~V\nButton B\nSize f(a b) x)\nend\n");
+
+            Assert.Equal("<Root><View name=\"V\"><Button ID=\"B\" name=\"b\"><Size v1=\"f(a b)\" v2=\"x\" v3=\")\" /></Button></View></Root>", doc.OuterXml);
+        }
     }
 }
