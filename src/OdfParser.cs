@@ -194,8 +194,8 @@ namespace Odf2XamlParser
                     {
                         // A quote preceded by a backslash is escaped and does not end the string;
                         // a doubled quote is stepped over and kept, also without ending the
-                        // string.
-                        if (line[pos] == '"' && line[pos - 1] != '\\')
+                        // string. A quote at the start of a continuation line ends it.
+                        if (line[pos] == '"' && (pos == 0 || line[pos - 1] != '\\'))
                         {
                             if (pos + 1 >= line.Length || line[pos + 1] != '"') break;
                             ++pos;
@@ -208,10 +208,10 @@ namespace Odf2XamlParser
                             // appended and p1 becomes -1, so the continuation is taken from column
                             // 0 of the next line.
                             int len = pos - p1 + 1;
-                            // A part containing a space keeps its surrounding quotes and a part
-                            // without one has the opening quote dropped; the quote pair is
-                            // stripped once at the end, after the parts are joined.
-                            if (space)
+                            // The first part keeps its opening quote, and a last part containing
+                            // a space keeps its closing one; the quote pair is stripped once at
+                            // the end, after the parts are joined.
+                            if (space || p1 >= 0)
                             {
                                 if (p1 < 0) p1 = 0;
                                 if (len + p1 >= line.Length) len = line.Length - p1;
@@ -350,8 +350,9 @@ namespace Odf2XamlParser
             // Embedded resources are named with the "OdfResource." prefix followed by the bare
             // file name, so folders in filepath are ignored.
             string s = string.Format("OdfResource.{0}", filename);
-            if (GetOdfStream(s) != null)
-                return GetOdfStream(s);
+            Stream odfStream = GetOdfStream(s);
+            if (odfStream != null)
+                return odfStream;
             else
                 return null;
         }

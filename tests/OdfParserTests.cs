@@ -71,6 +71,10 @@ namespace Odf2XamlParser.Tests
                 "  Multi \"one\\ntwo\"\n" +
                 "  Cont \"long text\n" +
                 "  and more\"\n" +
+                "  Word \"Hello\n" +
+                "  world\"\n" +
+                "  Closed \"on next\n" +
+                "\" line\n" +
                 "  TargetMoniker Abc Def\n" +
                 "  Size 1 2 #!Hidden\n" +
                 "END\n" +
@@ -84,6 +88,8 @@ namespace Odf2XamlParser.Tests
                 "<Empty v1=\"{empty}\" />" +
                 "<Multi v1=\"one&#xA;two\" />" +
                 "<Cont v1=\"long text  and more\" />" +
+                "<Word v1=\"Hello  world\" />" +
+                "<Closed v1=\"on next\" v2=\"line\" />" +
                 "<TargetMoniker v1=\"Abc\" s1=\"abc\" v2=\"Def\" s2=\"def\" />" +
                 "<Size v1=\"1\" v2=\"2\" Hidden=\"True\" />" +
                 "</Label></View>" +
