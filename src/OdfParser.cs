@@ -349,12 +349,8 @@ namespace Odf2XamlParser
             var filename = Path.GetFileName(filepath);
             // Embedded resources are named with the "OdfResource." prefix followed by the bare
             // file name, so folders in filepath are ignored.
-            string s = string.Format("OdfResource.{0}", filename);
-            Stream odfStream = GetOdfStream(s);
-            if (odfStream != null)
-                return odfStream;
-            else
-                return null;
+            string resourceName = string.Format("OdfResource.{0}", filename);
+            return GetOdfStream(resourceName);
         }
 
         /// <summary>
