@@ -170,9 +170,8 @@ namespace Odf2XamlParser
         // Handles Special cases inFile Labels
         private string GetSpecial(string text)
         {
-            string retStr = text;
-            if (retStr.StartsWith("#!")) retStr = retStr.Substring(2); // Remove " #!"
-            return retStr.TrimStart(' ');
+            if (text.StartsWith("#!")) text = text.Substring(2); // Remove " #!"
+            return text.TrimStart(' ');
         }
 
         // Retrieves the String and handles special cases
