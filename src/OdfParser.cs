@@ -319,8 +319,8 @@ namespace Odf2XamlParser
         {
             // Set before loading so that a missing or rejected library is not probed again.
             attemptedResourceLoad = true;
-            var bpath = System.Reflection.Assembly.GetEntryAssembly().Location;
-            string odfPath = Path.Combine(Path.GetDirectoryName(bpath), "Support\\OdfResource.dll");
+            var entryPath = Assembly.GetEntryAssembly().Location;
+            string odfPath = Path.Combine(Path.GetDirectoryName(entryPath), "Support\\OdfResource.dll");
             if (File.Exists(odfPath))
             {
                 var aspenUFS = new AspenUFSWrapper();
