@@ -23,11 +23,11 @@ namespace Odf2XamlParser
             _xmlDoc = new XmlDocument();
             _xmlDoc.LoadXml("<Root></Root>");
 
-            Stream outStream = RetrieveOdfFileStream(filename);
-            if (outStream != null)
+            Stream odfStream = RetrieveOdfFileStream(filename);
+            if (odfStream != null)
             {
                 // Both paths read as Windows-1252 unless the stream carries a byte-order mark.
-                using (_reader = new StreamReader(outStream, Encoding.GetEncoding(1252), true))
+                using (_reader = new StreamReader(odfStream, Encoding.GetEncoding(1252), true))
                 {
                     ParseViews();
                 }
